@@ -208,6 +208,9 @@ namespace StreamingClient
             if (sTemp.Length > 0)
                 sAviDataFolder = sTemp;
 
+            if (commaBlockString.IsEOS())
+                return;
+
             temp = 1;
             commaBlockString.GetWORD(ref temp);
             bAutoStartFlag = Convert.ToBoolean(temp);
@@ -831,7 +834,9 @@ namespace StreamingClient
 
             try
             {
-                MyImage = new System.Drawing.Bitmap(stream);
+                // Image.FromStream throws on undecodable data under Mono too, where the Bitmap
+                // constructor returns an unusable image instead.
+                MyImage = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(stream);
             }
             catch
             {
