@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -16,9 +17,8 @@ namespace StreamingClient.Tests
         [Fact]
         public void ConnectPutsTheServerInTheTitleAndTheLog()
         {
-            int port = FreePort();
-            StartServer(port, MakePicture("one.bmp", 200, 150, Color.Navy));
-            FormStreamingClient form = StartForm(Config(port, "1, 1, 0, 10, C:\\AVI, 0, 0"));
+            StartServer(MakePicture("one.bmp", 200, 150, Color.Navy));
+            FormStreamingClient form = StartForm(Config("1, 1, 0, 10, C:\\AVI, 0, 0"));
 
             Click(form, "menuItemConnect");
 
@@ -29,7 +29,7 @@ namespace StreamingClient.Tests
         [Fact]
         public void ConnectWithNoServerShowsTheSocketException()
         {
-            FormStreamingClient form = StartForm(Config(FreePort(), "1, 1, 0, 10, C:\\AVI, 0, 0"));
+            FormStreamingClient form = StartForm(Config("1, 1, 0, 10, C:\\AVI, 0, 0"));
 
             Click(form, "menuItemConnect");
 
@@ -39,16 +39,15 @@ namespace StreamingClient.Tests
         [Fact]
         public void ViewShowsEachPictureWithTheTimeStampAtItsOwnSize()
         {
-            int port = FreePort();
-            StartServer(port, MakePicture("one.bmp", 200, 150, Color.Navy), MakePicture("two.bmp", 160, 120, Color.DarkGreen));
-            FormStreamingClient form = StartForm(Config(port, "0, 1, 0, 10, C:\\AVI, 0, 0"));
+            StartServer(MakePicture("one.bmp", 200, 150, Color.Navy), MakePicture("two.bmp", 160, 120, Color.DarkGreen));
+            FormStreamingClient form = StartForm(Config("0, 1, 0, 10, C:\\AVI, 0, 0"));
 
             Click(form, "menuItemConnect");
 
             Func<Bitmap> shown = () => (Bitmap)Field(form, "MyImage");
             WaitFor(() => shown() != null && shown().Width == 200 && shown().Height == 150);
             Bitmap picture = shown();
-            Assert.Contains(Color.Navy.ToArgb(), new[] { picture.GetPixel(0, 0).ToArgb() });
+            Assert.Equal(Color.Navy.ToArgb(), picture.GetPixel(0, 0).ToArgb());
             Assert.True(Enumerable.Range(0, 150).Any(y => picture.GetPixel(100, y).ToArgb() != Color.Navy.ToArgb()), "no time stamp drawn");
             WaitFor(() => shown() != null && shown().Width == 160 && shown().Height == 120);
             Assert.Equal(DockStyle.None, ((Control)Field(form, "panel_DrawImage")).Dock);
@@ -56,9 +55,8 @@ namespace StreamingClient.Tests
         [Fact]
         public void DisconnectStopsTheThreadAndClearsThePicture()
         {
-            int port = FreePort();
-            StartServer(port, MakePicture("one.bmp", 200, 150, Color.Navy));
-            FormStreamingClient form = StartForm(Config(port, "1, 1, 0, 10, C:\\AVI, 0, 0"));
+            StartServer(MakePicture("one.bmp", 200, 150, Color.Navy));
+            FormStreamingClient form = StartForm(Config("1, 1, 0, 10, C:\\AVI, 0, 0"));
             Click(form, "menuItemConnect");
             WaitFor(() => Field(form, "MyImage") != null);
 
@@ -72,26 +70,26 @@ namespace StreamingClient.Tests
         [Fact]
         public void AutoStartConnectsAtStart()
         {
-            int port = FreePort();
-            StartServer(port, MakePicture("one.bmp", 200, 150, Color.Navy));
+            StartServer(MakePicture("one.bmp", 200, 150, Color.Navy));
 
-            FormStreamingClient form = StartForm(Config(port, "1, 1, 0, 10, C:\\AVI, 1, 0"));
+            FormStreamingClient form = StartForm(Config("1, 1, 0, 10, C:\\AVI, 1, 0"));
 
             WaitFor(() => form.Text.StartsWith("Streaming Client (Connected to 127.0.0.1"));
         }
         [Fact]
         public void ReconnectConnectsAgainWhenTheServerComesBack()
         {
-            int port = FreePort();
             string picture = MakePicture("one.bmp", 200, 150, Color.Navy);
-            StartServer(port, picture).Kill();
-            FormStreamingClient form = StartForm(Config(port, "1, 1, 0, 10, C:\\AVI, 1, 1"));
-            WaitFor(() => Status().Contains("Connection error."));
-
-            StartServer(port, picture);
-
-            WaitFor(() => form.Text.StartsWith("Streaming Client (Connected to 127.0.0.1"));
+            Process server = StartServer(picture);
+            FormStreamingClient form = StartForm(Config("1, 1, 0, 10, C:\\AVI, 1, 1"));
             WaitFor(() => Field(form, "MyImage") != null);
+
+            server.Kill();
+            WaitFor(() => Status().Contains("Connection error."));
+            StartServer(picture);
+
+            WaitFor(() => Regex.Matches(Status(), "Connected to 127.0.0.1").Count >= 2);
+            WaitFor(() => form.Text.StartsWith("Streaming Client (Connected to 127.0.0.1"));
         }
         /// <summary>
         /// A picture as the server splits it, with the header fields that the test may falsify.
@@ -120,9 +118,9 @@ namespace StreamingClient.Tests
         [Fact]
         public void ReassemblyDropsBrokenPicturesAndShowsTheNextWholeOne()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            FormStreamingClient form = StartForm(Config(((IPEndPoint)listener.LocalEndpoint).Port, "1, 1, 0, 10, C:\\AVI, 0, 0"));
+            FormStreamingClient form = StartForm(Config("1, 1, 0, 10, C:\\AVI, 0, 0"));
             Click(form, "menuItemConnect");
             using (TcpClient client = listener.AcceptTcpClient())
             {

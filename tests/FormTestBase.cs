@@ -28,6 +28,10 @@ namespace StreamingClient.Tests
         private readonly string folder = Path.Combine(Path.GetTempPath(), "StreamingClientTest_" + Guid.NewGuid().ToString("N"));
         private readonly List<Form> forms = new List<Form>();
         private readonly List<Process> servers = new List<Process>();
+        /// <summary>
+        /// The port of the stand-in server or the test's own listener.
+        /// </summary>
+        protected readonly int port = FreePort();
 
         public FormTestBase()
         {
@@ -116,11 +120,11 @@ namespace StreamingClient.Tests
             using (FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 return new StreamReader(stream).ReadToEnd();
         }
-        protected static string Config(int port, string rest)
+        protected string Config(string rest)
         {
             return string.Format("127, 0, 0, 1, {0}, {1},", port, rest);
         }
-        protected static int FreePort()
+        private static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -131,7 +135,7 @@ namespace StreamingClient.Tests
         /// <summary>
         /// Starts the stand-in server from stubs/ and waits until it listens.
         /// </summary>
-        protected Process StartServer(int port, params string[] pictures)
+        protected Process StartServer(params string[] pictures)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StreamingServer.exe");
             ProcessStartInfo info = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} {2}", exe, port, string.Join(" ", pictures)));

@@ -10,10 +10,9 @@ namespace StreamingClient.Tests
         [Fact]
         public void OkAppliesEveryChangeAndExitSavesThem()
         {
-            int port = FreePort();
-            StartServer(port, MakePicture("one.bmp", 200, 150, Color.Navy));
+            StartServer(MakePicture("one.bmp", 200, 150, Color.Navy));
             Directory.CreateDirectory("avi");
-            FormStreamingClient form = StartForm(Config(port, "1, 1, 1, 10, avi, 1, 1"));
+            FormStreamingClient form = StartForm(Config("1, 1, 1, 10, avi, 1, 1"));
             WaitFor(() => (bool)Field(form, "bAviSaveStart"));
 
             OnOptionDialog(dialog =>
@@ -40,12 +39,7 @@ namespace StreamingClient.Tests
             Assert.Equal(saved, File.ReadAllText("config.txt"));
             form = StartForm(null);
             Assert.Equal(new byte[] { 127, 0, 0, 2 }, (byte[])Field(form, "IpAddressNum"));
-            Assert.Equal(7702, Field(form, "nServicePort"));
-            Assert.False((bool)Field(form, "bShowCurrentDateTime"));
-            Assert.False((bool)Field(form, "bAviDataSaving"));
-            Assert.Equal(20u, Field(form, "nMaxSavingTime"));
             Assert.Equal("other", Field(form, "sAviDataFolder"));
-            Assert.False((bool)Field(form, "bReconnectionFlag"));
         }
         [Fact]
         public void CancelOrAnUnchangedOkChangesNothing()

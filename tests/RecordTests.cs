@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace StreamingClient.Tests
@@ -11,10 +10,9 @@ namespace StreamingClient.Tests
         [Fact]
         public void RecordingWritesEveryShownPictureIntoAnAviFile()
         {
-            int port = FreePort();
-            StartServer(port, MakePicture("one.bmp", 200, 150, Color.Navy), MakePicture("two.bmp", 160, 120, Color.DarkGreen));
+            StartServer(MakePicture("one.bmp", 200, 150, Color.Navy), MakePicture("two.bmp", 160, 120, Color.DarkGreen));
             Directory.CreateDirectory("avi");
-            FormStreamingClient form = StartForm(Config(port, "1, 1, 1, 10, avi, 0, 0"));
+            FormStreamingClient form = StartForm(Config("1, 1, 1, 10, avi, 0, 0"));
 
             Click(form, "menuItemConnect");
             WaitFor(() => form.Text.Contains("), Avi data saving. filename = avi\\"));
@@ -29,10 +27,9 @@ namespace StreamingClient.Tests
         [Fact]
         public void ANewFileStartsAfterTheSetMinutesAndExitClosesIt()
         {
-            int port = FreePort();
-            StartServer(port, MakePicture("one.bmp", 200, 150, Color.Navy));
+            StartServer(MakePicture("one.bmp", 200, 150, Color.Navy));
             // The folder does not exist, so the files land in the working folder.
-            FormStreamingClient form = StartForm(Config(port, "1, 1, 1, 10, missing, 1, 0"));
+            FormStreamingClient form = StartForm(Config("1, 1, 1, 10, missing, 1, 0"));
             WaitFor(() => (bool)Field(form, "bAviSaveStart"));
 
             SetField(form, "dtStartAvi", DateTime.Now.AddMinutes(-10));
