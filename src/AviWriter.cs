@@ -102,7 +102,8 @@ namespace StreamingClient
             int nFrames = frameSizes.Count;
 
             writeFourCC("RIFF");
-            writer.Write((int)(moviEnd + 8 + nFrames * 16 - 8));
+            // The file ends with idx1 (8 bytes and 16 a frame); RIFF's size leaves out its own 8.
+            writer.Write((int)(moviEnd + nFrames * 16));
             writeFourCC("AVI ");
 
             writeFourCC("LIST");
