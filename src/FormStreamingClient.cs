@@ -24,8 +24,8 @@ namespace StreamingClient
         /// </summary>
         uint onePacket = 4080;
         /// <summary>
-        /// Bytes read as the fixed header before each payload; STREAM_HEADER is marshalled from
-        /// exactly this many bytes.
+        /// Bytes read as the fixed header before each payload; STREAM_HEADER is marshalled from a
+        /// buffer of its own size that holds these bytes first.
         /// </summary>
         ushort headerSize = 16;
         /// <summary>
@@ -81,8 +81,9 @@ namespace StreamingClient
         private MyPanel panel_DrawImage;
         private System.ComponentModel.IContainer components = null;
         /// <summary>
-        /// Layout read straight from the first headerSize bytes of each packet via
-        /// Marshal.PtrToStructure, so field order and types must match the sender. packetSize
+        /// Layout read from the first headerSize bytes of each packet via Marshal.PtrToStructure,
+        /// so field order and types must match the sender. With its natural alignment the
+        /// structure is 20 bytes, and reserved1 lies past the header and reads 0. packetSize
         /// counts the header too, so payload length is packetSize - headerSize.
         /// </summary>
         public struct STREAM_HEADER
@@ -279,7 +280,10 @@ namespace StreamingClient
             if (bSockConnect == true)
                 saveStatusDataToFile(connectStatusBuf);
             else
+            {
+                socket.Close();
                 saveStatusDataToFile("Connection error.");
+            }
         }
         /// <summary>
         /// Sends the two ASCII bytes "OK"; the server is acknowledged both before each frame
@@ -322,7 +326,7 @@ namespace StreamingClient
         public int receiveOnePacket(ref byte[] buf, ref STREAM_HEADER header)
         {
             int retSize = 0;
-            byte[] headerbuf = new byte[headerSize];
+            byte[] headerbuf = new byte[Marshal.SizeOf(typeof(STREAM_HEADER))];
 
             UInt16 bytesRec = 0;
 
@@ -338,7 +342,10 @@ namespace StreamingClient
 
                 try
                 {
-                    if (socket.Available >= headerSize)
+                    // Reads the header as it arrives, as the payload below.
+                    if (socket.Available > 0)
+                        retSize += socket.Receive(headerbuf, retSize, headerSize - retSize, SocketFlags.None);
+                    if (retSize >= headerSize)
                         break;
                 }
                 catch
@@ -349,7 +356,6 @@ namespace StreamingClient
 
             try
             {
-                retSize = socket.Receive(headerbuf, 0, headerSize, SocketFlags.None);
                 header = ByteArrayToNewHeader(headerbuf);
             }
             catch
@@ -358,6 +364,7 @@ namespace StreamingClient
             }
 
             timeOut.Reset();
+            retSize = 0;
             while (true)
             {
                 if (timeOut.IsTimeOut(3))
@@ -367,9 +374,10 @@ namespace StreamingClient
 
                 try
                 {
-                    // Waits until the whole payload is buffered. For example, packetSize 4096 with
-                    // a 16-byte header needs 4080 bytes available.
-                    if (socket.Available >= (header.packetSize - headerSize))
+                    // Reads the payload as it arrives until all of it is in. For example, packetSize
+                    // 4096 with a 16-byte header needs 4080 bytes. The socket may take no more while
+                    // received bytes lie unread, so waiting until all are buffered can stall.
+                    if (socket.Available > 0 || retSize >= (header.packetSize - headerSize))
                     {
                         bytesRec = (UInt16)(header.packetSize - headerSize);
                         // Caps the read at the buffer length so an oversized packetSize cannot
@@ -377,8 +385,9 @@ namespace StreamingClient
                         if (bytesRec > buf.Length)
                             bytesRec = (UInt16)buf.Length;
 
-                        retSize = socket.Receive(buf, 0, bytesRec, SocketFlags.None);
-                        break;
+                        retSize += socket.Receive(buf, retSize, bytesRec - retSize, SocketFlags.None);
+                        if (retSize >= bytesRec)
+                            break;
                     }
                 }
                 catch
@@ -494,8 +503,8 @@ namespace StreamingClient
         }
         /// <summary>
         /// Packet thread. It reconnects whenever the socket drops and waits 3 seconds after a
-        /// failure before trying again. A failed connect ends the loop; timer1_Tick then sees
-        /// bPacketThreadEnd and may restart the thread.
+        /// failure before trying again. A failed connect ends the loop after that wait;
+        /// timer1_Tick then sees bPacketThreadEnd and may restart the thread.
         /// </summary>
         private void ThreadLoop()
         {
@@ -528,7 +537,10 @@ namespace StreamingClient
                     }
                 }
                 else
+                {
+                    Thread.Sleep(3000);
                     break;
+                }
             }
 
             if (bSockConnect == true)
@@ -835,8 +847,10 @@ namespace StreamingClient
             try
             {
                 // Image.FromStream throws on undecodable data under Mono too, where the Bitmap
-                // constructor returns an unusable image instead.
-                MyImage = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(stream);
+                // constructor returns an unusable image instead. The copy is never indexed, so
+                // the time stamp can be drawn on it.
+                using (System.Drawing.Image decoded = System.Drawing.Image.FromStream(stream))
+                    MyImage = new System.Drawing.Bitmap(decoded);
             }
             catch
             {
@@ -857,6 +871,7 @@ namespace StreamingClient
                 // Centred horizontally, one text height above the bottom edge.
                 g.DrawString(sDateTimeText, tFont, Brushes.White, MyImage.Width/2 - textStringSize.Width/2, MyImage.Height - textStringSize.Height*2);
                 g.Flush();
+                g.Dispose();
             }
 
             panel_DrawImage.Invalidate();

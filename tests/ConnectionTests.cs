@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -39,7 +40,11 @@ namespace StreamingClient.Tests
         [Fact]
         public void ViewShowsEachPictureWithTheTimeStampAtItsOwnSize()
         {
-            StartServer(MakePicture("one.bmp", 200, 150, Color.Navy), MakePicture("two.bmp", 160, 120, Color.DarkGreen));
+            // A picture with a palette, as many encoders write one of few colours, gets a time stamp too.
+            string indexed = Path.GetFullPath("three.bmp");
+            using (Bitmap bitmap = new Bitmap(120, 90, PixelFormat.Format8bppIndexed))
+                bitmap.Save(indexed, ImageFormat.Bmp);
+            StartServer(MakePicture("one.bmp", 200, 150, Color.Navy), MakePicture("two.bmp", 160, 120, Color.DarkGreen), indexed);
             FormStreamingClient form = StartForm(Config("0, 1, 0, 10, C:\\AVI, 0, 0"));
 
             Click(form, "menuItemConnect");
@@ -50,7 +55,19 @@ namespace StreamingClient.Tests
             Assert.Equal(Color.Navy.ToArgb(), picture.GetPixel(0, 0).ToArgb());
             Assert.True(Enumerable.Range(0, 150).Any(y => picture.GetPixel(100, y).ToArgb() != Color.Navy.ToArgb()), "no time stamp drawn");
             WaitFor(() => shown() != null && shown().Width == 160 && shown().Height == 120);
+            WaitFor(() => shown() != null && shown().Width == 120 && shown().Height == 90);
             Assert.Equal(DockStyle.None, ((Control)Field(form, "panel_DrawImage")).Dock);
+        }
+        [Fact]
+        public void ViewKeepsShowingPicturesWhenTheSocketSplitsPackets()
+        {
+            StartServer(MakePicture("one.bmp", 100, 100, Color.Navy));
+            FormStreamingClient form = StartForm(Config("1, 1, 0, 10, C:\\AVI, 0, 0"));
+
+            Click(form, "menuItemConnect");
+
+            WaitFor(() => (uint)Field(form, "packetCount") >= 300);
+            Assert.DoesNotContain("data receiving error", Status());
         }
         [Fact]
         public void DisconnectStopsTheThreadAndClearsThePicture()
@@ -86,6 +103,10 @@ namespace StreamingClient.Tests
 
             server.Kill();
             WaitFor(() => Status().Contains("Connection error."));
+            // The next try comes only after 3 seconds.
+            DateTime second = DateTime.Now.AddSeconds(1);
+            WaitFor(() => DateTime.Now > second);
+            Assert.Single(Regex.Matches(Status(), "Connection error.").Cast<Match>());
             StartServer(picture);
 
             WaitFor(() => Regex.Matches(Status(), "Connected to 127.0.0.1").Count >= 2);
