@@ -363,6 +363,12 @@ namespace StreamingClient
                 return 0;
             }
 
+            bytesRec = (UInt16)(header.packetSize - headerSize);
+            // Caps the read at the buffer length so an oversized packetSize cannot
+            // overflow buf.
+            if (bytesRec > buf.Length)
+                bytesRec = (UInt16)buf.Length;
+
             timeOut.Reset();
             retSize = 0;
             while (true)
@@ -377,18 +383,10 @@ namespace StreamingClient
                     // Reads the payload as it arrives until all of it is in. For example, packetSize
                     // 4096 with a 16-byte header needs 4080 bytes. The socket may take no more while
                     // received bytes lie unread, so waiting until all are buffered can stall.
-                    if (socket.Available > 0 || retSize >= (header.packetSize - headerSize))
-                    {
-                        bytesRec = (UInt16)(header.packetSize - headerSize);
-                        // Caps the read at the buffer length so an oversized packetSize cannot
-                        // overflow buf.
-                        if (bytesRec > buf.Length)
-                            bytesRec = (UInt16)buf.Length;
-
+                    if (socket.Available > 0)
                         retSize += socket.Receive(buf, retSize, bytesRec - retSize, SocketFlags.None);
-                        if (retSize >= bytesRec)
-                            break;
-                    }
+                    if (retSize >= bytesRec)
+                        break;
                 }
                 catch
                 {
