@@ -238,8 +238,6 @@ namespace StreamingClient
             System.Net.IPAddress newip = new System.Net.IPAddress(IpAddressNum);
             System.Net.IPEndPoint end_point = new System.Net.IPEndPoint(newip, nServicePort);
 
-            string temp = connectStatusBuf;
-
             // Clears the last frame so a new connection never shows an image from the previous
             // session.
             imageBuf = null;
