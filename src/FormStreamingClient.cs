@@ -435,7 +435,7 @@ namespace StreamingClient
         public bool receivePacket()
         {
             byte[] onePacketBuf = new byte[onePacket];
-            byte[] byteArgs = null;
+            byte[] partImageBuf = null;
 
             STREAM_HEADER header = new STREAM_HEADER();
             STREAM_HEADER tempheader = new STREAM_HEADER();
@@ -457,8 +457,8 @@ namespace StreamingClient
 
                 if (header.packetNum == 0)
                 {
-                    byteArgs = new byte[receivedBytes];
-                    System.Buffer.BlockCopy(onePacketBuf, 0, byteArgs, 0, receivedBytes);
+                    partImageBuf = new byte[receivedBytes];
+                    System.Buffer.BlockCopy(onePacketBuf, 0, partImageBuf, 0, receivedBytes);
 
                     bPartImageBufAvailable = true;
                     tempheader = header;
@@ -467,13 +467,13 @@ namespace StreamingClient
                 {
                     if (bPartImageBufAvailable == false)
                         continue;
-                    if (byteArgs == null || header.streamNum != tempheader.streamNum || header.streamSize != tempheader.streamSize || header.packetTotalSize != tempheader.packetTotalSize || header.packetNum != tempheader.packetNum + 1)
+                    if (partImageBuf == null || header.streamNum != tempheader.streamNum || header.streamSize != tempheader.streamSize || header.packetTotalSize != tempheader.packetTotalSize || header.packetNum != tempheader.packetNum + 1)
                     {
                         bPartImageBufAvailable = false;
                         continue;
                     }
 
-                    byteArgs = Combine(byteArgs, onePacketBuf, receivedBytes);
+                    partImageBuf = Combine(partImageBuf, onePacketBuf, receivedBytes);
                     tempheader = header;
                 }
 
@@ -483,16 +483,16 @@ namespace StreamingClient
                     break;
             }
 
-            if (bPartImageBufAvailable == false || byteArgs == null)
+            if (bPartImageBufAvailable == false || partImageBuf == null)
                 return false;
 
             // A frame is published only when the assembled length equals streamSize and is over
             // 1000 bytes. Otherwise the method still returns true and the connection stays open.
-            if ((header.streamSize == byteArgs.Length) && (header.streamSize > 1000))
+            if ((header.streamSize == partImageBuf.Length) && (header.streamSize > 1000))
             {
                 if (checkImageUpdatedFlag() == false)
                     return false;
-                imageBuf = byteArgs;
+                imageBuf = partImageBuf;
                 bImageUpdated = true;
             }
             return true;
